@@ -8,8 +8,6 @@ using Microsoft.Win32;
 
 namespace NoodlePet
 {
-    public enum Phase { Idle, Nudge, Stretch, Water, Say, Intro }
-
     public class Brain
     {
         public readonly Store Store;
@@ -78,7 +76,7 @@ namespace NoodlePet
             Pet.Init();
             fullscreen = Cfg.hideInFullscreen && Native.FullscreenBusy();
             // The pet appears without the entrance. The intro waits until arrival has finished.
-            if (!Hidden && !fullscreen) Pet.Appear(suppressEntrance: true, done: AfterArrival);
+            if (!Hidden && !fullscreen) Pet.Appear(entrance: false, done: AfterArrival);
             RestartHooks();
             timer.Start();
             SystemEvents.DisplaySettingsChanged += OnDisplayChanged;

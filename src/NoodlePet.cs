@@ -292,10 +292,10 @@ public class PetWindow : Window {
     void Refresh() {
         if (Sprites == null) return;
         // Priority runs hang, then walk, then wave, then pose. Wave appears only over the idle
-        // pose in the Active phase.
+        // pose in the Idle phase.
         string use = (dragging || falling) ? "hang"
             : walkingNow ? "walk"
-            : hovering && pose == "idle" && brain.Phase == Phase.Active ? "wave"
+            : hovering && pose == "idle" && brain.Phase == Phase.Idle ? "wave"
             : pose;
         flip.ScaleX = walkingNow ? dir : 1;
         player.Play(Sprites, use);

@@ -544,7 +544,7 @@ namespace NoodlePet
         DateTime configStamp = DateTime.MinValue;
 
         /// 重讀設定檔：檔案沒變（又不強制）就不讀；沒有檔就寫一份預設的。
-        public bool ReloadConfig(bool force)
+        public bool ReloadConfig(bool force = false)
         {
             if (!File.Exists(ConfigFile))
             {

@@ -142,7 +142,7 @@ namespace NoodlePet
         }
 
         // Rereads the link file when it changed on disk, or always when forced.
-        public bool Reload(bool force)
+        public bool Reload(bool force = false)
         {
             DateTime now;
             // If the file cannot even be checked, nothing changes and stamp stays, so the next
