@@ -272,7 +272,7 @@ namespace NoodlePet
                 List<CalEvent> events = null; List<CalInfo> infos = null; string error = null;
                 try { Fetch(url, token, cals, out events, out infos); }
                 catch (Exception e) { error = Friendly(e); }
-                ui.BeginInvoke(new Action(delegate
+                ui.BeginInvoke(DispatcherPriority.Normal, new Action(delegate
                 {
                     Syncing = false;
                     // Syncing is cleared whatever the generation, so a link change made
