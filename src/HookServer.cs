@@ -53,8 +53,9 @@ namespace NoodlePet
             while (true)
             {
                 TcpClient client;
+                // Stop closes the listener, which ends the wait with an exception.
                 try { client = l.AcceptTcpClient(); }
-                catch (Exception) { return; }     // stopped
+                catch (Exception) { return; }
                 ThreadPool.QueueUserWorkItem(delegate { Serve(client); });
             }
         }
