@@ -725,10 +725,9 @@ namespace NoodlePet {
             if (Kind != "nudge" || hovering || touched || !above || !Native.Motion) return;
             if (!IsVisible) return;
 
-            if (!pet.Sprites.Has("peek-back") || !pet.Sprites.Has("peek-front")) return;
+            if (!pet.Sprites.Has("peek-back") || !pet.Sprites.Has("peek-front")) return;   // 沒有 peek 圖時什麼都不做
             Pose back = pet.Sprites.Get("peek-back");
             Pose front = pet.Sprites.Get("peek-front");
-            if (back == null || front == null) return;   // 沒有 peek 圖時什麼都不做
 
             peeking = true;
             double s = pet.S;
