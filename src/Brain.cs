@@ -399,6 +399,10 @@ namespace NoodlePet
             if (Phase == Phase.Stretch) return;
             if (Hidden) SetHidden(false);
             if (Phase == Phase.Intro) FinishIntro();
+            // A message on screen goes back in the queue, due now, as a demo does it, and an open
+            // water prompt lets go of its pose. Both come back after the stretch.
+            if (Phase == Phase.Say) { if (saying.Kind != "demo") { saying.Due = DateTime.Now; sayQueue.Add(saying); } saying = null; }
+            if (Phase == Phase.Water) Pet.Sprites.Release("drink");
             // With no id, a recently missed stretch is redone. Water is never recalled here.
             var recall = id == null ? MissedExercise : null;
             Nudge(recall != null ? "again" : "manual", recall != null ? recall.id : id);

@@ -38,6 +38,8 @@ namespace NoodlePet
         /// value straight back.
         /// </summary>
         readonly List<Action> refreshers = new List<Action>();
+        // The exercise rows' own refreshers, dropped with their rows when the list is rebuilt.
+        readonly List<Action> exerciseRefreshers = new List<Action>();
         /// <summary>
         /// Animation players created by the pet tiles and exercise rows. All of them are stopped
         /// when the window closes.

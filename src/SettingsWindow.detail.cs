@@ -151,6 +151,7 @@ namespace NoodlePet
             // Stops and removes every player whose Name is neither "idle" nor "wave" before the
             // rows are recreated. The character tiles' players stay.
             foreach (var p in players.Where(p => p.Name != "idle" && p.Name != "wave").ToList()) { p.Stop(); players.Remove(p); }
+            refreshers.RemoveAll(exerciseRefreshers.Contains); exerciseRefreshers.Clear();
             exerciseList.Children.Clear();
             // One 64 px sprite set is shared by every row.
             var s = new Sprites(brain.Cfg.character, 64);
@@ -183,7 +184,8 @@ namespace NoodlePet
                 grid.Children.Add(test);
                 var cb = new CheckBox { Style = Theme.Style("check") };
                 AutomationProperties.SetName(cb, L.T("輪流做 ", "Rotate ") + ex.name);
-                refreshers.Add(() => cb.IsChecked = brain.Enabled().Any(e => e.id == ex.id));
+                Action refresh = () => cb.IsChecked = brain.Enabled().Any(e => e.id == ex.id);
+                refreshers.Add(refresh); exerciseRefreshers.Add(refresh);
                 // Set before the handler is attached, so drawing the row does not call
                 // ToggleExercise.
                 cb.IsChecked = brain.Enabled().Any(e => e.id == ex.id);
@@ -939,6 +941,8 @@ namespace NoodlePet
             string problem;
             if (brain.Calendar.Set(link, out problem)) return true;
             Dialog.Info(this, L.T("存不了連動設定檔", "Can't save the link settings file"), problem + "\n" + GoogleCalendar.LinkFile);
+            // The picker's selection is unchanged, so its signature is cleared to force the redraw.
+            calPickerSig = null;
             RefreshCalendar();
             return false;
         }
