@@ -38,7 +38,10 @@ namespace NoodlePet
         /// value straight back.
         /// </summary>
         readonly List<Action> refreshers = new List<Action>();
-        // The exercise rows' own refreshers, dropped with their rows when the list is rebuilt.
+        /// <summary>
+        /// The exercise rows' own refreshers, also in refreshers. BuildExercises drops them with
+        /// their rows before it draws new ones.
+        /// </summary>
         readonly List<Action> exerciseRefreshers = new List<Action>();
         /// <summary>
         /// Animation players created by the pet tiles and exercise rows. All of them are stopped
