@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using System.Reflection;
 using Microsoft.Win32;
-using System.Web.Script.Serialization;
 
 namespace NoodlePet {
 // ---------- Native interop: idle, fullscreen, window styles, registry ----------

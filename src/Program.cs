@@ -1,13 +1,9 @@
 using System;
 using System.Net;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
-using DrawColor = System.Drawing.Color;
-using DrawPoint = System.Drawing.Point;
 
 namespace NoodlePet {
     internal static class Program {
