@@ -459,13 +459,13 @@ namespace NoodlePet
             var mail = Btn(L.T("寄信給作者", "Email the author"), "button-secondary", () =>
             {
                 // Subject and body are percent-escaped for the mailto link, and CRLF line breaks
-                // survive escaping. The version text must stay the same as the About line below.
+                // survive escaping.
                 OpenUrl("mailto:" + AuthorEmail +
-                        "?subject=" + Uri.EscapeDataString(Program.AppName + L.T(" Windows 版意見回饋（v", " for Windows feedback (v") + "1.2.0" + L.T("）", ")")) +
+                        "?subject=" + Uri.EscapeDataString(Program.AppName + L.T(" Windows 版意見回饋（v", " for Windows feedback (v") + Program.Version + L.T("）", ")")) +
                         "&body=" + Uri.EscapeDataString(
                             L.T("（請寫下你的建議；回報問題的話，請說明做了什麼、發生什麼事）\r\n\r\n\r\n\r\n——\r\n",
                                 "(Write your suggestion here. For a bug, please say what you did and what happened.)\r\n\r\n\r\n\r\n——\r\n") +
-                            Program.AppName + L.T(" Windows 版 v", " for Windows v") + "1.2.0\r\n" + Environment.OSVersion.VersionString + "\r\n"));
+                            Program.AppName + L.T(" Windows 版 v", " for Windows v") + Program.Version + "\r\n" + Environment.OSVersion.VersionString + "\r\n"));
             });
             var more = Btn(L.T("前往 DALVATO", "Visit DALVATO"), "button-secondary", () => OpenUrl(L.T("https://dalvato.pages.dev/", "https://dalvato.pages.dev/en/")));
             var contact = Group(
@@ -480,7 +480,7 @@ namespace NoodlePet
                     Row(L.T("開場導覽", "Intro tour"), L.T("第一次打開時的介紹和桌面環境檢查。", "The first-run introduction and desk setup check."), replay),
                     Row(L.T("設定與紀錄", "Settings and logs"), Store.Dir, reveal)),
                 Label(L.T("關於", "About")),
-                T(Program.AppName + " v1.2.0", "t-body-sm", null, FontWeights.Medium),
+                T(Program.AppName + " v" + Program.Version, "t-body-sm", null, FontWeights.Medium),
                 T(L.T("非官方的 Windows 改寫版：角色、動作示範與說明來自 Noodle（© 2026 Pelranix Almevex，MIT 授權），與原作者無關，也未經原作者背書。喝水動作、提醒和行事曆功能是這個版本另外加的。",
                       "An unofficial Windows port: the characters, exercise demos and instructions come from Noodle (© 2026 Pelranix Almevex, MIT License). Not affiliated with or endorsed by the original author. The water animation, reminders and calendar features were added in this version."),
                   "t-caption", new Thickness(0, 4, 0, 0)),

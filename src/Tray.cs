@@ -92,7 +92,7 @@ namespace NoodlePet {
         public Tray(Brain b) {
             brain = b;
 
-            var titleMi = new ToolStripMenuItem(Program.AppName + " v1.2.0") { Enabled = false };
+            var titleMi = new ToolStripMenuItem(Program.AppName + " v" + Program.Version) { Enabled = false };
             // This status line is empty until Refresh fills it.
             info = new ToolStripMenuItem("") { Enabled = false };
             nowItem = new ToolStripMenuItem(L.T("現在做一組", "Stretch now"), null, (o, e) => brain.NowPlease(null));

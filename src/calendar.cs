@@ -83,7 +83,7 @@ namespace NoodlePet
         }
 
         public const int ScriptVersion = 1;
-        const string Agent = "NoodlePet/1.2.0";
+        const string Agent = "NoodlePet/" + Program.Version;
         /// <summary>
         /// The deployment id must be at least 20 characters; the a/macros/domain form also allows
         /// addresses under a Workspace domain.
