@@ -5,7 +5,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using SysMath = System.Math;
 
 namespace NoodlePet {
     public class DropWindow : Window {
@@ -31,10 +30,10 @@ namespace NoodlePet {
             IsHitTestVisible = false;
             // Layout numbers are in units of a 120-wide cell. A 240-wide cell gives s = 2, so 40 *
             // s is 80 pixels.
-            s = cell.Width / 120;
+            s = cell.Width / PetWindow.Cell;
             // The window starts at least 40 * s above the cell. With work.Top 0, s 1 and cell.Top
             // 20, top is -20.
-            double top = SysMath.Min(work.Top, cell.Top - 40 * s);
+            double top = Math.Min(work.Top, cell.Top - 40 * s);
             Left = cell.Left;
             Top = top;
             Width = cell.Width;
@@ -80,7 +79,7 @@ namespace NoodlePet {
                 ctx.BeginFigure(new Point(cx, top), false, false);
                 int sign = 1;
                 for (double y = top; y < bottom; y += 10 * s) {
-                    double y2 = SysMath.Min(y + 10 * s, bottom);
+                    double y2 = Math.Min(y + 10 * s, bottom);
                     ctx.QuadraticBezierTo(new Point(cx + 4 * s * sign, (y + y2) / 2), new Point(cx, y2), true, true);
                     sign = -sign;
                 }
