@@ -21,11 +21,11 @@ namespace NoodlePet
         /// <summary>
         /// Checked only when adding a reminder. Editing an existing one is always allowed.
         /// </summary>
-        const int MaxReminders = 50;
+        const int MaxReminders = Config.MaxReminders;
         /// <summary>
         /// Enforced by the text box's MaxLength and shown in its live counter.
         /// </summary>
-        const int MaxReminderText = 60;
+        const int MaxReminderText = Reminder.MaxText;
 
         /// <summary>
         /// Each number box has its own error text, placed in its own row, so one bad entry does not
