@@ -34,21 +34,21 @@ namespace NoodlePet
         /// </summary>
         FrameworkElement BuildRemind()
         {
-            var err = ErrorText();
-            var reset = ErrorText();
-            var snooze = ErrorText();
-            var life = ErrorText();
-            var interval = Number(() => brain.Cfg.intervalMinutes, v => { brain.Cfg.intervalMinutes = v; Save(); }, 5, () => 240, L.T("分鐘", "min"), err, L.T("提醒間隔（分鐘）", "Reminder interval (minutes)"));
-            var reset1 = Number(() => brain.Cfg.breakResetMinutes, v => { brain.Cfg.breakResetMinutes = v; Save(); }, 1, () => 60, L.T("分鐘", "min"), reset, L.T("休息判定（分鐘）", "Break threshold (minutes)"));
-            var snooze1 = Number(() => brain.Cfg.snoozeMinutes, v => { brain.Cfg.snoozeMinutes = v; Save(); }, 1, () => 120, L.T("分鐘", "min"), snooze, L.T("晚點延後（分鐘）", "Snooze (minutes)"));
-            var life1 = Number(() => brain.Cfg.bubbleSeconds, v => { brain.Cfg.bubbleSeconds = v; Save(); }, 10, () => 600, L.T("秒", "sec"), life, L.T("泡泡自動收起（秒）", "Bubble auto-hide (seconds)"));
+            var intervalError = ErrorText();
+            var resetError = ErrorText();
+            var snoozeError = ErrorText();
+            var lifeError = ErrorText();
+            var interval = Number(() => brain.Cfg.intervalMinutes, v => { brain.Cfg.intervalMinutes = v; Save(); }, 5, () => 240, L.T("分鐘", "min"), intervalError, L.T("提醒間隔（分鐘）", "Reminder interval (minutes)"));
+            var reset = Number(() => brain.Cfg.breakResetMinutes, v => { brain.Cfg.breakResetMinutes = v; Save(); }, 1, () => 60, L.T("分鐘", "min"), resetError, L.T("休息判定（分鐘）", "Break threshold (minutes)"));
+            var snooze = Number(() => brain.Cfg.snoozeMinutes, v => { brain.Cfg.snoozeMinutes = v; Save(); }, 1, () => 120, L.T("分鐘", "min"), snoozeError, L.T("晚點延後（分鐘）", "Snooze (minutes)"));
+            var life = Number(() => brain.Cfg.bubbleSeconds, v => { brain.Cfg.bubbleSeconds = v; Save(); }, 10, () => 600, L.T("秒", "sec"), lifeError, L.T("泡泡自動收起（秒）", "Bubble auto-hide (seconds)"));
 
             return Section(L.T("伸展提醒", "Stretch reminders"), L.T("坐多久叫你起來伸展、叫了沒理怎麼辦。", "How long you sit before a reminder, and what happens if you ignore it."),
                 Group(
-                    Row(L.T("連續使用多久提醒一次", "Remind after this much use"), L.T("一直在用電腦才會累計，離開座位就重新計算。", "Counts only while you keep using the computer; leaving your seat resets it."), interval, err),
-                    Row(L.T("離開多久算休息過", "Away this long counts as a break"), L.T("這段時間沒碰鍵盤滑鼠，就從頭計算。", "With no keyboard or mouse for this long, the count starts over."), reset1, reset),
-                    Row(L.T("按「晚點」延後", "“Later” snoozes for"), null, snooze1, snooze),
-                    Row(L.T("沒理它多久自動收起", "Put away if ignored for"), L.T("滑鼠停在泡泡上的時候不會收。", "It stays while the mouse is over the bubble."), life1, life)),
+                    Row(L.T("連續使用多久提醒一次", "Remind after this much use"), L.T("一直在用電腦才會累計，離開座位就重新計算。", "Counts only while you keep using the computer; leaving your seat resets it."), interval, intervalError),
+                    Row(L.T("離開多久算休息過", "Away this long counts as a break"), L.T("這段時間沒碰鍵盤滑鼠，就從頭計算。", "With no keyboard or mouse for this long, the count starts over."), reset, resetError),
+                    Row(L.T("按「晚點」延後", "“Later” snoozes for"), null, snooze, snoozeError),
+                    Row(L.T("沒理它多久自動收起", "Put away if ignored for"), L.T("滑鼠停在泡泡上的時候不會收。", "It stays while the mouse is over the bubble."), life, lifeError)),
                 Label(L.T("提醒的樣子", "How reminders look")),
                 Group(
                     Row(L.T("先說「該伸展囉！」再顯示動作", "Say “Time to stretch!” first"), L.T("揮手打招呼約 2 秒，再換成這次的動作。", "It waves for about 2 seconds, then shows the exercise."),
