@@ -732,9 +732,7 @@ namespace NoodlePet {
             peeking = true;
             double s = pet.S;
             double w = pet.PetSize;
-            // This local root is the height reserved above the card (PeekRoom when above), not the
-            // loaded XAML grid.
-            double root = stack.Margin.Top;              // 卡上方留出來的空間
+            double reserved = stack.Margin.Top;          // 卡上方留出來的空間
             double travel = 34 * s;
 
             peekBack.Source = back.Frames[0];
@@ -746,13 +744,13 @@ namespace NoodlePet {
             double left = Math.Max(0, Math.Min(W - w, tailX - w / 2));
             // Both images rest 52*S above the card top. backY starts them travel lower, and the
             // clip (reserved space plus card height, minus 2) hides whatever is below the card.
-            double restTop = root - 52 * s;
+            double restTop = reserved - 52 * s;
 
             Canvas.SetLeft(peekBack, left);
             Canvas.SetTop(peekBack, restTop);
             Canvas.SetLeft(peekFront, left);
             Canvas.SetTop(peekFront, restTop);
-            peekBackLayer.Clip = new RectangleGeometry(new Rect(0, 0, W, root + card.ActualHeight - 2));
+            peekBackLayer.Clip = new RectangleGeometry(new Rect(0, 0, W, reserved + card.ActualHeight - 2));
 
             // Remove the previous peek's held animation before setting Y; otherwise the old
             // animated value would win over backY.Y.
@@ -782,12 +780,12 @@ namespace NoodlePet {
             // 縮回去
             After(2040, () => {
                 peekFront.BeginAnimation(OpacityProperty, new DoubleAnimation(0, TimeSpan.FromMilliseconds(120)));
-                DoubleAnimation back2 = new DoubleAnimation(travel, TimeSpan.FromMilliseconds(220))
+                DoubleAnimation retract = new DoubleAnimation(travel, TimeSpan.FromMilliseconds(220))
                                             { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn } };
                 // If Dismiss or another panel runs first, ClearLater cancels this retract, and
                 // StopPeek is called directly there instead.
-                back2.Completed += (o, e) => StopPeek();
-                backY.BeginAnimation(TranslateTransform.YProperty, back2);
+                retract.Completed += (o, e) => StopPeek();
+                backY.BeginAnimation(TranslateTransform.YProperty, retract);
             });
         }
 
