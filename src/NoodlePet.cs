@@ -257,7 +257,7 @@ public class PetWindow : Window {
     double MinLeft { get { return Work.Left - BodyMargin * scale; } }
     double MaxLeft { get { return Work.Right - Width + BodyMargin * scale; } }
 
-    // walking keeps the boy's feet on the floor; there bottom = feet line
+    // walking keeps the pet's feet on the floor; there bottom = feet line
     void PlaceAt(double cx, double bottom) { Left = cx - Width / 2; Top = bottom - Height; }
 
     public void ApplyConfig() {
@@ -407,7 +407,7 @@ public class PetWindow : Window {
         if (double.IsNaN(Left) || double.IsNaN(Top)) return;
         PetState st = brain.Store.State;
         st.x = CenterX;
-        st.y = Bottom;     // boy's feet
+        st.y = Bottom;     // pet's feet
         st.hasPos = true;
         brain.Store.SaveState();
     }

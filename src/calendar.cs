@@ -13,7 +13,7 @@ using System.Windows.Threading;
 
 namespace NoodlePet
 {
-    // The duck's link to Google: the address of a small script the player deploys under their own
+    // The pet's link to Google: the address of a small script the user deploys under their own
     // account, and the token that script checks on every request. Stored in plain text.
     public class CalendarLink
     {
@@ -21,7 +21,7 @@ namespace NoodlePet
         public string token { get; set; }
         public List<string> calendars { get; set; }
         public bool pauseDuringEvents { get; set; }
-        // A nudge as an event approaches, so nothing is missed, not just so the lamp can hold its
+        // A nudge as an event approaches, so nothing is missed, not just so the pet can hold its
         // tongue while somebody is on a call.
         public bool remind { get; set; }
         public int remindMinutes { get; set; }
@@ -43,7 +43,7 @@ namespace NoodlePet
         }
     }
 
-    // One event as the duck uses it, trimmed when it is read rather than at every use of it.
+    // One event as the pet uses it, trimmed when it is read rather than at every use of it.
     public class CalEvent
     {
         public string Key;
@@ -68,8 +68,8 @@ namespace NoodlePet
         public CalendarException(string m) : base(m) { }
     }
 
-    // Talks to the player's own Google Calendar through a script they host and deploy under
-    // their own account, so the lamp never sees a password or a client secret.
+    // Talks to the user's own Google Calendar through a script they host and deploy under
+    // their own account, so the pet never sees a password or a client secret.
     //
     // Sync is a plain POST with a small JSON answer.
     public class GoogleCalendar
@@ -181,7 +181,7 @@ namespace NoodlePet
             return true;
         }
 
-        // Returns (not shows) its failure, so the window can say it somewhere a player reads rather
+        // Returns (not shows) its failure, so the window can say it somewhere a user reads rather
         // than as a dialog over somebody who is in the middle of somebody else's work.
         public bool Set(CalendarLink next, out string error)
         {
@@ -290,7 +290,7 @@ namespace NoodlePet
         }
 
         // One trip returns both the calendars the script can see and the events, since what the
-        // pickers itemise and what the duck reads come from the same request.
+        // pickers itemise and what the pet reads come from the same request.
         static void Fetch(string url, string token, List<string> cals, out List<CalEvent> events, out List<CalInfo> infos)
         {
             if (!ValidUrl(url)) throw new CalendarException(L.T("網址不是 Apps Script 網頁應用程式的網址", "The URL is not an Apps Script web app URL"));
