@@ -262,7 +262,7 @@ namespace NoodlePet
             Pet.SetPose(Current.id);
             // The demo quick timer shortens the stretch to 5 s, and demos show count 0.
             int sec = demo && DemoQuickTimer ? 5 : Current.seconds;
-            Bubble.ShowStretch(Current, sec, (demo ? 0 : DoneToday + 1));
+            Bubble.ShowStretch(Current, sec, demo ? 0 : DoneToday + 1);
             // If Claude finished before the stretch started, its done notice shows at once.
             if (claudeBusy.Count == 0 && trigger == "claude") Bubble.ClaudeDone();
         }
@@ -785,7 +785,7 @@ namespace NoodlePet
             Store.SaveState();
             // The cap keeps sitting time to one minute short of the interval, so a long pause does
             // not fire a nudge the instant it ends. For example, interval 50 gives at most 2940 s.
-            ActiveSeconds = Math.Min(ActiveSeconds, (Cfg.intervalMinutes * 60) - 60);
+            ActiveSeconds = Math.Min(ActiveSeconds, Cfg.intervalMinutes * 60 - 60);
             tray.Refresh();
         }
 

@@ -384,7 +384,7 @@ namespace NoodlePet
                 }
             }
             catch { return null; }
-            return (r.Normalize()) ? r : null;
+            return r.Normalize() ? r : null;
         }
 
         /// 收 H:mm 或 HH:mm（全形冒號也行）
