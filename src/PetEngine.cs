@@ -405,7 +405,7 @@ namespace NoodlePet
         }
 
         /// 1=星期一…7=星期日
-        public static int Weekday(DateTime day) { return (int)day.DayOfWeek == 0 ? 7 : (int)day.DayOfWeek; }
+        public static int Weekday(DateTime day) { return day.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)day.DayOfWeek; }
 
         bool On(DateTime day)
         {
