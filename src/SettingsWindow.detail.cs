@@ -188,7 +188,7 @@ namespace NoodlePet
                 refreshers.Add(refresh); exerciseRefreshers.Add(refresh);
                 // Set before the handler is attached, so drawing the row does not call
                 // ToggleExercise.
-                cb.IsChecked = brain.Enabled().Any(e => e.id == ex.id);
+                refresh();
                 RoutedEventHandler h = (s2, e) => ToggleExercise(ex.id, cb);
                 cb.Checked += h; cb.Unchecked += h;
                 Grid.SetColumn(cb, 3);
