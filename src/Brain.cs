@@ -889,7 +889,7 @@ namespace NoodlePet
                 if (Hidden) SetHidden(false);
                 if (Phase == Phase.Stretch) SkipStretch();
                 if (Phase == Phase.Nudge) { Phase = Phase.Idle; demo = false; Bubble.Dismiss(); }
-                if (Phase == Phase.Water) { Phase = Phase.Idle; demo = false; Bubble.Dismiss(); }
+                if (Phase == Phase.Water) { Phase = Phase.Idle; demo = false; Pet.Sprites.Release("drink"); Bubble.Dismiss(); }
                 if (Phase == Phase.Say)
                 {
                     // A real message cut off by a demo goes back in the queue, due now, so it is
