@@ -375,9 +375,10 @@ namespace NoodlePet
             };
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
             panel.Children.Add(box);
-            panel.Children.Add(T(unit, "t-body-sm-subtle", new Thickness(8, 0, 0, 0)));
-            ((TextBlock)panel.Children[1]).VerticalAlignment = VerticalAlignment.Center;
-            ((TextBlock)panel.Children[1]).MinWidth = 28; // 「分鐘」「秒」都塞同一個寬度
+            var unitText = T(unit, "t-body-sm-subtle", new Thickness(8, 0, 0, 0));
+            panel.Children.Add(unitText);
+            unitText.VerticalAlignment = VerticalAlignment.Center;
+            unitText.MinWidth = 28; // 「分鐘」「秒」都塞同一個寬度
             return panel;
         }
 

@@ -1058,8 +1058,9 @@ namespace NoodlePet
             var end = TimeBox(() => brain.Cfg.quietEnd, v => { brain.Cfg.quietEnd = v; Save(); }, err, L.T("安靜時段結束", "Quiet hours end"));
             var range = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
             range.Children.Add(start);
-            range.Children.Add(T(L.T("到", "to"), "t-body-sm-subtle", new Thickness(12, 0, 12, 0)));
-            ((TextBlock)range.Children[1]).VerticalAlignment = VerticalAlignment.Center;
+            var to = T(L.T("到", "to"), "t-body-sm-subtle", new Thickness(12, 0, 12, 0));
+            range.Children.Add(to);
+            to.VerticalAlignment = VerticalAlignment.Center;
             range.Children.Add(end);
             var quiet = new StackPanel();
             quiet.Children.Add(Row(L.T("安靜時段", "Quiet hours"), L.T("這段時間不提醒，桌寵照樣在。", "No reminders during these hours; the pet stays."),
